@@ -400,7 +400,9 @@ namespace LoadoutPresets
             // The original becomes visible again before the mirror goes.
             if (src != null) src.canvasRenderer.SetAlpha(1f);
             if (dst != null) Destroy(dst.gameObject);
-            Destroy(this);
+            // At once, so the re-apply that follows in Fonts.Refresh finds no mirror here and
+            // makes a new one.
+            DestroyImmediate(this);
         }
 
         private static TextAlignmentOptions Map(TextAnchor a)

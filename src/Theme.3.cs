@@ -37,5 +37,5 @@ namespace LoadoutPresets
     }
 
     public enum Accent { Auto, Neutral, Positive, Danger, Info, Warning }
-    public enum ButtonLook { Default, Text, Boxed }
+    public enum ButtonLook { Auto, Text, Boxed }
 }
