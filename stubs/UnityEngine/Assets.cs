@@ -85,7 +85,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
@@ -96,7 +95,7 @@ namespace UnityEngine
             // The pivot is given normalised and kept in pixels, as Sprite.pivot reports it.
             return new Sprite
             {
-                texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, border = border,
+                texture = texture, rect = rect, border = border,
                 pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
             };
         }

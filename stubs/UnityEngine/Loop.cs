@@ -57,13 +57,11 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
 
         internal static void Advance(float step)
         {
-            time += step;
             unscaledTime += step;
             realtimeSinceStartup += step;
         }

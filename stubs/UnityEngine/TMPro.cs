@@ -24,10 +24,10 @@ namespace TMPro
         BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097,
     }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
 
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4 }
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
 
     public static class ShaderUtilities
     {
@@ -202,7 +202,7 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine, MultiLineNewline }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
 

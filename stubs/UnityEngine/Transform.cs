@@ -11,7 +11,7 @@ namespace UnityEngine
     {
         [NonSerialized] internal Transform parentTransform;
         [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
-        Vector3 scale = Vector3.one;
+        readonly Vector3 scale = Vector3.one;
 
         public Transform parent
         {
@@ -20,10 +20,7 @@ namespace UnityEngine
         }
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public Vector3 localScale { get => scale; set => scale = value; }
         public Vector3 lossyScale => parentTransform == null ? scale : Vector3.Scale(parentTransform.lossyScale, scale);
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -147,8 +144,6 @@ namespace UnityEngine.SceneManagement
         internal static readonly List<GameObject> Roots = new List<GameObject>();
         internal static readonly Dictionary<int, string> Names = new Dictionary<int, string> { { DontDestroyOnLoadHandle, "DontDestroyOnLoad" }, { 0, "Untitled" } };
         internal static int ActiveHandle;
-
-        public static Scene GetActiveScene() => new Scene(ActiveHandle);
 
         public static void LoadScene(string sceneName)
         {
