@@ -1,7 +1,6 @@
 // Stand-in for BepInEx: the plug-in attribute and base class, the host's paths, and the
 // chainloader's part of loading plug-ins into the game.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;
@@ -62,20 +61,18 @@ namespace BepInEx.Bootstrap
 
         // Each [BepInPlugin] type of the assembly is added to one object kept across scene loads,
         // so its Awake runs as in the game.
-        public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly)
+        public static void LoadPlugins(Assembly assembly)
         {
             if (manager == null)
             {
                 manager = new GameObject("BepInEx_Manager");
                 UnityEngine.Object.DontDestroyOnLoad(manager);
             }
-            var loaded = new List<BaseUnityPlugin>();
             foreach (Type t in assembly.GetTypes())
             {
                 if (!typeof(BaseUnityPlugin).IsAssignableFrom(t) || t.GetCustomAttribute<BepInPlugin>() == null) continue;
-                loaded.Add((BaseUnityPlugin)manager.AddComponent(t));
+                manager.AddComponent(t);
             }
-            return loaded;
         }
     }
 }

@@ -83,8 +83,6 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
         public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
@@ -92,12 +90,7 @@ namespace UnityEngine
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
-            // The pivot is given normalised and kept in pixels, as Sprite.pivot reports it.
-            return new Sprite
-            {
-                texture = texture, rect = rect, border = border,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-            };
+            return new Sprite { texture = texture, border = border };
         }
     }
 

@@ -23,7 +23,7 @@ namespace UnityEngine
             }
             foreach (string message in new[] { "Update", "LateUpdate" })
                 foreach (Behaviour b in ActiveBehaviours())
-                    if (b.started && b.isActiveAndEnabled && Messages.Has(b, message)) Messages.Send(b, message);
+                    if (b.started && b.isActiveAndEnabled) Messages.Send(b, message);
             Object[] doomed = PendingDestroy.ToArray();
             PendingDestroy.Clear();
             foreach (Object o in doomed) Object.DestroyImmediate(o);

@@ -48,7 +48,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => (object)o != null && !o.destroyed;
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => id;
-        public override string ToString() => name + " (" + GetType().Name + ")";
 
         internal void MarkDestroyed()
         {
@@ -323,8 +322,6 @@ namespace UnityEngine
                 m = t.GetMethod(message, Flags, null, Type.EmptyTypes, null);
             return Cache[(type, message)] = m;
         }
-
-        internal static bool Has(Component c, string message) => Find(c.GetType(), message) != null;
 
         internal static void Send(Component c, string message)
         {
