@@ -383,8 +383,8 @@ namespace LoadoutPresets
 
         private void LateUpdate()
         {
-            // The source is gone, so this component removes itself.
-            if (src == null) { Destroy(this); return; }
+            // The source is gone, so this component removes itself and its mirror.
+            if (src == null) { if (dst != null) Destroy(dst.gameObject); Destroy(this); return; }
             Sync(force: false);
 
             // Alpha is reapplied every frame so anything that restores it is overridden.

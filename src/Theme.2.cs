@@ -750,8 +750,10 @@ namespace LoadoutPresets
                 {
                     applying = true;
                     // This write runs under applying, so RemapLabelColor does not process the
-                    // already readable colour a second time.
-                    try { e.label.color = ReadableLabel(e, e.label.color); }
+                    // already readable colour a second time. It starts from the game's label
+                    // colour, as Style does, not from the old accent's, and keeps the present alpha.
+                    var wanted = new Color(e.labelColor.r, e.labelColor.g, e.labelColor.b, e.label.color.a);
+                    try { e.label.color = ReadableLabel(e, wanted); }
                     finally { applying = false; }
                 }
             }
