@@ -384,7 +384,7 @@ namespace LoadoutPresets
         private void LateUpdate()
         {
             // The source is gone, so this component removes itself and its mirror.
-            if (src == null) { if (dst != null) Destroy(dst.gameObject); Destroy(this); return; }
+            if (src == null) { Remove(); return; }
             Sync(force: false);
 
             // Alpha is reapplied every frame so anything that restores it is overridden.
