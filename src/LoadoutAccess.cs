@@ -149,12 +149,12 @@ namespace LoadoutPresets
             Slider fuel = FuelRef(ls);
             // Without a fuel slider, fuel is stored as 1.
             p.Fuel = fuel != null ? fuel.value : 1f;
-            TMP_Dropdown live = LiveryRef(ls);
+            TMP_Dropdown livery = LiveryRef(ls);
             // The livery is stored by its option text, not its index. An out-of-range index leaves
             // Livery unset.
-            if (live != null && live.value >= 0 && live.value < live.options.Count)
+            if (livery != null && livery.value >= 0 && livery.value < livery.options.Count)
             {
-                p.Livery = live.options[live.value].text;
+                p.Livery = livery.options[livery.value].text;
             }
             return p;
         }
@@ -191,16 +191,16 @@ namespace LoadoutPresets
                 fuel.SetValueWithoutNotify(Mathf.Clamp(p.Fuel, fuel.minValue, fuel.maxValue));
                 ls.ChangeFuelLevel();
             }
-            TMP_Dropdown live = LiveryRef(ls);
-            if (live != null && !string.IsNullOrEmpty(p.Livery))
+            TMP_Dropdown livery = LiveryRef(ls);
+            if (livery != null && !string.IsNullOrEmpty(p.Livery))
             {
                 // Matched by text. With no match, the current livery stays and SelectLivery is not
                 // called.
-                int idx = live.options.FindIndex(o => o.text == p.Livery);
+                int idx = livery.options.FindIndex(o => o.text == p.Livery);
                 if (idx >= 0)
                 {
-                    live.SetValueWithoutNotify(idx);
-                    live.RefreshShownValue();
+                    livery.SetValueWithoutNotify(idx);
+                    livery.RefreshShownValue();
                     ls.SelectLivery();
                 }
             }

@@ -114,23 +114,23 @@ namespace LoadoutPresets
             }
 
             // ---- Player name input: top of panel, under the logo ----------
-            RectTransform pass = panel.Find("playerNameInput") as RectTransform;
-            if (pass != null)
+            RectTransform nameInput = panel.Find("playerNameInput") as RectTransform;
+            if (nameInput != null)
             {
-                pass.anchorMin = pass.anchorMax = new Vector2(0f, 1f);
-                pass.pivot = new Vector2(0f, 1f);
+                nameInput.anchorMin = nameInput.anchorMax = new Vector2(0f, 1f);
+                nameInput.pivot = new Vector2(0f, 1f);
                 // Width w - 88 leaves SidePad on each side.
-                pass.sizeDelta = new Vector2(w - 88f, 44f);
-                pass.anchoredPosition = new Vector2(SidePad,
+                nameInput.sizeDelta = new Vector2(w - 88f, 44f);
+                nameInput.anchoredPosition = new Vector2(SidePad,
                     logo != null ? -(40f + (w - 88f) * 0.25f + 28f) : -40f);
-                TMP_Text t = pass.GetComponent<TMP_InputField>()?.textComponent;
+                TMP_Text t = nameInput.GetComponent<TMP_InputField>()?.textComponent;
                 if (t != null)
                 {
                     t.alignment = TextAlignmentOptions.MidlineLeft;
                     t.enableAutoSizing = false;
                     t.fontSize = ItemFontSize.Value;
                 }
-                TMP_Text ph = pass.GetComponent<TMP_InputField>()?.placeholder as TMP_Text;
+                TMP_Text ph = nameInput.GetComponent<TMP_InputField>()?.placeholder as TMP_Text;
                 if (ph != null)
                 {
                     ph.alignment = TextAlignmentOptions.MidlineLeft;

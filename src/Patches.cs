@@ -67,8 +67,8 @@ namespace LoadoutPresets
                     TMPro.TMP_Dropdown dd = LoadoutAccess.GetSelectorDropdown(sel);
                     if (dd != null) PageLayout.InsetInCard((RectTransform)dd.transform);
                 }
-                TMPro.TMP_Dropdown live = LoadoutAccess.GetLiveryDropdown(__instance);
-                if (live != null) PageLayout.InsetInCard((RectTransform)live.transform);
+                TMPro.TMP_Dropdown livery = LoadoutAccess.GetLiveryDropdown(__instance);
+                if (livery != null) PageLayout.InsetInCard((RectTransform)livery.transform);
             }
             catch (System.Exception e)
             {

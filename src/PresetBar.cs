@@ -80,13 +80,13 @@ namespace LoadoutPresets
         static PresetBar Build(LoadoutSelector ls) {
             List<WeaponSelector> selectors = LoadoutAccess.GetSelectors(ls);
             WeaponSelector firstWeapon = selectors != null && selectors.Count > 0 ? selectors[0] : null;
-            TMP_Dropdown airbrushDropdown = firstWeapon != null
+            TMP_Dropdown styleDropdown = firstWeapon != null
                 ? LoadoutAccess.GetSelectorDropdown(firstWeapon)
                 : LoadoutAccess.GetLiveryDropdown(ls);
             TMPro.TMP_Text header = firstWeapon != null ? LoadoutAccess.GetSelectorHeader(firstWeapon) : null;
             // Without a dropdown to clone nothing is created, since the preset picker, name field
             // and buttons all take their style from it.
-            if (airbrushDropdown == null) {
+            if (styleDropdown == null) {
                 Plugin.Log.LogWarning("No dropdown to copy the style from; preset bar not built.");
                 return null;
             }
@@ -141,7 +141,7 @@ namespace LoadoutPresets
 
             // ---- the preset dropdown: a clone of the game's own dropdown
             RectTransform presetsCard = NewCard(barGo.transform, "PresetsCard", cardStyle, header, "Presets", 2f, 260f);
-            GameObject dropdownGo = UnityEngine.Object.Instantiate(airbrushDropdown.gameObject, presetsCard, false);
+            GameObject dropdownGo = UnityEngine.Object.Instantiate(styleDropdown.gameObject, presetsCard, false);
             dropdownGo.name = "PresetDropdown";
             // Sanitized before its components are read, so game scripts on the clone stop driving
             // the copy.
@@ -156,12 +156,12 @@ namespace LoadoutPresets
             bar.dropdown.interactable = true;
             bar.dropdown.onValueChanged.AddListener(bar.OnPresetPicked);
             // Same spot in the card as the source dropdown has in its own card.
-            PlaceBottomRow((RectTransform)dropdownGo.transform, airbrushDropdown.transform as RectTransform);
-            if (bar.dropdown.captionText != null) bar.dropdown.captionText.color = SampleTextColor(airbrushDropdown);
+            PlaceBottomRow((RectTransform)dropdownGo.transform, styleDropdown.transform as RectTransform);
+            if (bar.dropdown.captionText != null) bar.dropdown.captionText.color = SampleTextColor(styleDropdown);
 
             // ---- name card
             RectTransform nameCard = NewCard(barGo.transform, "NameCard", cardStyle, header, "Preset name", 1.5f, 200f);
-            bar.nameInput = NewInputField(nameCard, airbrushDropdown);
+            bar.nameInput = NewInputField(nameCard, styleDropdown);
 
             // ---- actions card: Save + Delete; its header shows the status messages
             RectTransform actionsCard = NewCard(barGo.transform, "ActionsCard", cardStyle, header, ActionsHeader, 0f, 330f);
@@ -170,7 +170,7 @@ namespace LoadoutPresets
             bar.statusHeader = actionsCard.Find("Header")?.GetComponent<TMPro.TMP_Text>();
 
             RectTransform buttonsRow = NewRect("Buttons", actionsCard);
-            PlaceBottomRow(buttonsRow, airbrushDropdown.transform as RectTransform);
+            PlaceBottomRow(buttonsRow, styleDropdown.transform as RectTransform);
             UnityEngine.UI.HorizontalLayoutGroup buttonsHGroup = buttonsRow.gameObject.AddComponent<UnityEngine.UI.HorizontalLayoutGroup>();
             buttonsHGroup.spacing = 8f;
             buttonsHGroup.padding = new RectOffset(0, 0, 0, 0);
@@ -179,9 +179,9 @@ namespace LoadoutPresets
             buttonsHGroup.childForceExpandWidth = true;
             buttonsHGroup.childForceExpandHeight = true;
 
-            NewButton(buttonsRow, airbrushDropdown, "Save", Accent.Positive, bar.OnSave, out _);
+            NewButton(buttonsRow, styleDropdown, "Save", Accent.Positive, bar.OnSave, out _);
             // The label is kept so OnDelete can switch it to "Confirm?" and back.
-            bar.deleteButton = NewButton(buttonsRow, airbrushDropdown, "Delete", Accent.Danger, bar.OnDelete, out bar.deleteLabel);
+            bar.deleteButton = NewButton(buttonsRow, styleDropdown, "Delete", Accent.Danger, bar.OnDelete, out bar.deleteLabel);
 
             barGo.SetActive(true);
             return bar;
@@ -197,11 +197,11 @@ namespace LoadoutPresets
             // caller reads the clone's components.
             foreach (MonoBehaviour mb in go.GetComponentsInChildren<MonoBehaviour>(true)) {
                 if (mb == null) continue;
-                string ns = mb.GetType().Assembly.GetName().Name;
+                string assembly = mb.GetType().Assembly.GetName().Name;
                 // Keeps only components from UnityEngine* assemblies and Unity.TextMeshPro.
                 // Anything else is destroyed, and so are fitters that would resize the clone.
-                bool fineAsset = ns.StartsWith("UnityEngine") || ns == "Unity.TextMeshPro";
-                if (!fineAsset || mb is UnityEngine.UI.ContentSizeFitter || mb is UnityEngine.UI.AspectRatioFitter) {
+                bool fromUnity = assembly.StartsWith("UnityEngine") || assembly == "Unity.TextMeshPro";
+                if (!fromUnity || mb is UnityEngine.UI.ContentSizeFitter || mb is UnityEngine.UI.AspectRatioFitter) {
                     UnityEngine.Object.DestroyImmediate(mb);
                 }
             }
@@ -335,18 +335,18 @@ namespace LoadoutPresets
         /// colours, transition and caption font, a single line of at most 32 characters.
         /// </summary>
         static TMP_InputField NewInputField(Transform card, TMP_Dropdown style) {
-            RectTransform go = NewRect("PresetName", card);
+            RectTransform fieldRect = NewRect("PresetName", card);
             // Inactive until the viewport, text component and placeholder are assigned at the end.
-            go.gameObject.SetActive(false);
-            PlaceBottomRow(go, style.transform as RectTransform);
+            fieldRect.gameObject.SetActive(false);
+            PlaceBottomRow(fieldRect, style.transform as RectTransform);
 
-            var background = go.gameObject.AddComponent<UnityEngine.UI.Image>();
+            var background = fieldRect.gameObject.AddComponent<UnityEngine.UI.Image>();
             UnityEngine.UI.Image styleImage = style.targetGraphic as UnityEngine.UI.Image ?? style.GetComponent<UnityEngine.UI.Image>();
             if (styleImage != null) CopyImage(styleImage, background);
-            go.gameObject.AddComponent<ThemeHint>().always = true;
+            fieldRect.gameObject.AddComponent<ThemeHint>().always = true;
 
             TMPro.TMP_Text caption = style.captionText;
-            RectTransform area = NewRect("Text Area", go);
+            RectTransform area = NewRect("Text Area", fieldRect);
 
             // Cloning the caption carries over its font and material settings. The clone is
             // sanitized like any other.
@@ -381,7 +381,7 @@ namespace LoadoutPresets
             TextMeshProUGUI text = MakeText("Text");
             text.color = textColor;
 
-            var field = go.gameObject.AddComponent<TMP_InputField>();
+            var field = fieldRect.gameObject.AddComponent<TMP_InputField>();
             field.targetGraphic = background;
             field.colors = style.colors;
             field.transition = style.transition;
@@ -402,7 +402,7 @@ namespace LoadoutPresets
             field.selectionColor = new Color(textColor.r, textColor.g, textColor.b, 0.25f);
             field.navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.None };
 
-            go.gameObject.SetActive(true);
+            fieldRect.gameObject.SetActive(true);
             return field;
         }
 

@@ -332,11 +332,11 @@ namespace LoadoutPresets
             float body = Seg(p, new Vector2(16f, 24f), new Vector2(60f, 24f), 4.2f);
             float nose = Tri(p, new Vector2(59f, 28.2f), new Vector2(59f, 19.8f), new Vector2(72f, 24f));
             // Fin tips at y 37 and 11, both 13px from the axis at y 24.
-            float fh = Tri(p, new Vector2(14f, 24f), new Vector2(26f, 24f), new Vector2(9f, 16f + 21f));
-            float fl = Tri(p, new Vector2(14f, 24f), new Vector2(26f, 24f), new Vector2(9f, 24f - 13f));
-            float cv = Tri(p, new Vector2(38f, 24f), new Vector2(48f, 24f), new Vector2(40f, 24f + 8f));
-            float ch = Tri(p, new Vector2(38f, 24f), new Vector2(48f, 24f), new Vector2(40f, 24f - 8f));
-            return Mathf.Min(Mathf.Min(Mathf.Min(Mathf.Min(Mathf.Min(body, nose), fh), fl), cv), ch);
+            float tailFinTop = Tri(p, new Vector2(14f, 24f), new Vector2(26f, 24f), new Vector2(9f, 16f + 21f));
+            float tailFinBottom = Tri(p, new Vector2(14f, 24f), new Vector2(26f, 24f), new Vector2(9f, 24f - 13f));
+            float midFinTop = Tri(p, new Vector2(38f, 24f), new Vector2(48f, 24f), new Vector2(40f, 24f + 8f));
+            float midFinBottom = Tri(p, new Vector2(38f, 24f), new Vector2(48f, 24f), new Vector2(40f, 24f - 8f));
+            return Mathf.Min(Mathf.Min(Mathf.Min(Mathf.Min(Mathf.Min(body, nose), tailFinTop), tailFinBottom), midFinTop), midFinBottom);
         }
 
         // Stroked digit n at the right edge.
@@ -344,18 +344,18 @@ namespace LoadoutPresets
         {
             // The digit spans x 80 to 90 and y 11 to 37; with stroke radius 2.3 it stays inside
             // the 96px width.
-            var tr = new Vector2(80f, 37f); var tl = new Vector2(90f, 37f);
-            var mr = new Vector2(80f, 24f); var ml = new Vector2(90f, 24f);
-            var br = new Vector2(80f, 11f); var bl = new Vector2(90f, 11f);
+            var tl = new Vector2(80f, 37f); var tr = new Vector2(90f, 37f);
+            var ml = new Vector2(80f, 24f); var mr = new Vector2(90f, 24f);
+            var bl = new Vector2(80f, 11f); var br = new Vector2(90f, 11f);
             float d = float.MaxValue;
             // Each stroke folds into d by Mathf.Min, building the union of strokes.
-            System.Action<Vector2, Vector2> S = (a, b) => { d = Mathf.Min(d, Seg(p, a, b, 2.3f)); };
+            System.Action<Vector2, Vector2> stroke = (a, b) => { d = Mathf.Min(d, Seg(p, a, b, 2.3f)); };
             switch (n)
             {
-                case 1: S(tl, ml); S(ml, bl); break;
-                case 2: S(tr, tl); S(tl, ml); S(ml, mr); S(mr, br); S(br, bl); break;
+                case 1: stroke(tr, mr); stroke(mr, br); break;
+                case 2: stroke(tl, tr); stroke(tr, mr); stroke(mr, ml); stroke(ml, bl); stroke(bl, br); break;
                 // Any n other than 1 or 2 draws 3.
-                default: S(tr, tl); S(tl, ml); S(ml, mr); S(ml, bl); S(br, bl); break;   // 3
+                default: stroke(tl, tr); stroke(tr, mr); stroke(mr, ml); stroke(mr, br); stroke(bl, br); break;   // 3
             }
             return d;
         }
