@@ -306,20 +306,20 @@ namespace LoadoutPresets
             // back to base. For example, base 18, current 12 and preferred 100 give natural 150.
             float natural = pref.x * (baseSize / at);
             // A 200-wide box leaves 172 after 14 units on each side.
-            float avail = w - 2f * 14f;                 // inset on each side
+            float avail = w - 2f * Theme.TextInset;     // inset on each side
             // Bring the clip rect's width into the text's own scale.
             if (fitRect != null)
             {
-                float cs = ((Transform)dst.transform).lossyScale.x;
+                float cs = dst.transform.lossyScale.x;
                 // The divisor is clamped to avoid division by zero. A ratio of 1e-4 or less leaves
                 // avail unscaled.
-                float rs = Mathf.Max(1e-5f, ((Transform)fitRect).lossyScale.x);
+                float rs = Mathf.Max(1e-5f, fitRect.lossyScale.x);
                 float r = cs / rs;
                 if (r > 1e-4f) avail = avail / r;
             }
             // For example, base 18, natural 200 and avail 172 give 18 × 172 / 200 = 15.48. The
             // size never drops below half of base, which is 9 here.
-            fitSize = natural <= avail ? baseSize : Mathf.Max(baseSize * 0.5f, baseSize * avail / natural);
+            fitSize = natural <= avail ? baseSize : Mathf.Max(baseSize * MinScale, baseSize * avail / natural);
         }
 
         private void ApplySize()

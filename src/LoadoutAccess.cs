@@ -90,8 +90,7 @@ namespace LoadoutPresets
             if (def == null || CustomizationField == null) return false;
             // The dictionary is keyed by the definition object. A value that isn't an IDictionary
             // counts as "no customization".
-            object dict = CustomizationField.GetValue(null);
-            IDictionary d = dict as IDictionary;
+            IDictionary d = CustomizationField.GetValue(null) as IDictionary;
             return d != null && d.Contains(def);
         }
 
@@ -110,9 +109,9 @@ namespace LoadoutPresets
                 // tuple type.
                 if (_tupleItem2 == null) _tupleItem2 = opt.GetType().GetField("Item2");
                 WeaponMount mount = _tupleItem2?.GetValue(opt) as WeaponMount;
-                // Null entries are skipped. The second test goes through WeaponMount's own
-                // equality operator, if it defines one.
-                if ((object)mount != null && mount != null) yield return mount;
+                // Null entries are skipped, through WeaponMount's own equality operator if it
+                // defines one.
+                if (mount != null) yield return mount;
             }
         }
 

@@ -100,7 +100,7 @@ namespace LoadoutPresets
                 logo.SetParent(panel, false);
                 // 88 is SidePad on both sides. With w = 470: (470 - 88) * 0.92 = 351.44 wide and
                 // 87.86 tall, since height is a quarter of width.
-                float logoW = (w - 88f) * 0.92f;
+                float logoW = (w - 2f * SidePad) * 0.92f;
                 logo.anchorMin = logo.anchorMax = new Vector2(0.5f, 1f);
                 logo.pivot = new Vector2(0.5f, 1f);
                 logo.sizeDelta = new Vector2(logoW, logoW * 0.25f);
@@ -120,9 +120,9 @@ namespace LoadoutPresets
                 nameInput.anchorMin = nameInput.anchorMax = new Vector2(0f, 1f);
                 nameInput.pivot = new Vector2(0f, 1f);
                 // Width w - 88 leaves SidePad on each side.
-                nameInput.sizeDelta = new Vector2(w - 88f, 44f);
+                nameInput.sizeDelta = new Vector2(w - 2f * SidePad, 44f);
                 nameInput.anchoredPosition = new Vector2(SidePad,
-                    logo != null ? -(40f + (w - 88f) * 0.25f + 28f) : -40f);
+                    logo != null ? -(40f + (w - 2f * SidePad) * 0.25f + 28f) : -40f);
                 TMP_Text t = nameInput.GetComponent<TMP_InputField>()?.textComponent;
                 if (t != null)
                 {

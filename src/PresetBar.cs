@@ -369,7 +369,7 @@ namespace LoadoutPresets
             }
 
             // 14 px in from the sides and 2 px from top and bottom.
-            Stretch(area, 14f, 2f, 14f, 2f);
+            Stretch(area, Theme.TextInset, 2f, Theme.TextInset, 2f);
             // Clips text that scrolls past the field's edges.
             area.gameObject.AddComponent<UnityEngine.UI.RectMask2D>();
 

@@ -364,8 +364,8 @@ namespace LoadoutPresets
             if (Stretched(captionRt))
             {
                 captionRt.offsetMin = new Vector2(TextInset, captionRt.offsetMin.y);
-                // Leaves room for the arrow plus a 14-unit gap: -(14 + 13 + 14) = -41.
-                captionRt.offsetMax = new Vector2(rightArrow ? -(TextInset + ArrowSize + 14f) : -TextInset,
+                // Leaves room for the arrow plus a TextInset gap: -(14 + 13 + 14) = -41.
+                captionRt.offsetMax = new Vector2(rightArrow ? -(TextInset + ArrowSize + TextInset) : -TextInset,
                     captionRt.offsetMax.y);
                 captionRt.anchoredPosition = new Vector2(captionRt.anchoredPosition.x, 0f);
                 dd.captionText.overflowMode = TextOverflowModes.Ellipsis;

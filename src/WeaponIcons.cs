@@ -168,7 +168,7 @@ namespace LoadoutPresets
             {
                 // The 14px inset is the caption text's left offset, also used by StripSlots and
                 // CaptionIconSync.
-                var img = NewIcon("Caption Icon", dd.transform, 14f);   // left edge of the captionText rect
+                var img = NewIcon("Caption Icon", dd.transform, Theme.TextInset);   // left edge of the captionText rect
                 dd.captionImage = img;
                 dd.gameObject.AddComponent<CaptionIconSync>().Init(dd);
             }
@@ -194,7 +194,7 @@ namespace LoadoutPresets
             if (sync != null) Object.DestroyImmediate(sync);
             if (dd.captionImage != null) { Object.DestroyImmediate(dd.captionImage.gameObject); dd.captionImage = null; }
             if (dd.itemImage != null) { Object.DestroyImmediate(dd.itemImage.gameObject); dd.itemImage = null; }
-            if (dd.captionText != null) { var rt = dd.captionText.rectTransform; rt.offsetMin = new Vector2(14f, rt.offsetMin.y); }
+            if (dd.captionText != null) { var rt = dd.captionText.rectTransform; rt.offsetMin = new Vector2(Theme.TextInset, rt.offsetMin.y); }
             if (dd.itemText != null) { var rt = dd.itemText.rectTransform; rt.offsetMin = new Vector2(30f, rt.offsetMin.y); }   // original text inset
         }
 
@@ -332,7 +332,7 @@ namespace LoadoutPresets
             float body = Seg(p, new Vector2(16f, 24f), new Vector2(60f, 24f), 4.2f);
             float nose = Tri(p, new Vector2(59f, 28.2f), new Vector2(59f, 19.8f), new Vector2(72f, 24f));
             // Fin tips at y 37 and 11, both 13px from the axis at y 24.
-            float tailFinTop = Tri(p, new Vector2(14f, 24f), new Vector2(26f, 24f), new Vector2(9f, 16f + 21f));
+            float tailFinTop = Tri(p, new Vector2(14f, 24f), new Vector2(26f, 24f), new Vector2(9f, 24f + 13f));
             float tailFinBottom = Tri(p, new Vector2(14f, 24f), new Vector2(26f, 24f), new Vector2(9f, 24f - 13f));
             float midFinTop = Tri(p, new Vector2(38f, 24f), new Vector2(48f, 24f), new Vector2(40f, 24f + 8f));
             float midFinBottom = Tri(p, new Vector2(38f, 24f), new Vector2(48f, 24f), new Vector2(40f, 24f - 8f));
@@ -430,7 +430,7 @@ namespace LoadoutPresets
             // Mathf.Max with a negated distance subtracts that shape from the one it is combined
             // with.
             return Mathf.Max(Mathf.Min(Seg(p, new Vector2(28f, 22f), new Vector2(68f, 22f), 9f),
-                                       Seg(p, new Vector2(42f, IconW), new Vector2(54f, IconW), 2.5f)),
+                                       Seg(p, new Vector2(42f, 34f), new Vector2(54f, 34f), 2.5f)),
                              -Seg(p, new Vector2(30f, 22f), new Vector2(66f, 22f), 1.6f));   // inner cut-out
         }
 
@@ -471,7 +471,7 @@ namespace LoadoutPresets
             lastState = state;
             var rt = dd.captionText.rectTransform;
             // With an icon the text starts at 14 + 34 + 8 = 56px.
-            float offX = has ? 14f + WeaponIcons.IconW + 8f : 14f;   // text starts after the icon when one exists
+            float offX = has ? Theme.TextInset + WeaponIcons.IconW + 8f : Theme.TextInset;   // text starts after the icon when one exists
             rt.offsetMin = new Vector2(offX, rt.offsetMin.y);
         }
     }
